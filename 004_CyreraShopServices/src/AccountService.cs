@@ -1,0 +1,11 @@
+using Cyrera.Core;
+
+namespace Cyrera.ShopServices
+{
+    [InjectionServiceAttribute]
+    public class AccountService : IAccountService
+    {
+        public AccountService()
+        { }
+    }
+}
