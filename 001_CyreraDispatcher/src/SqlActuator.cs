@@ -39,6 +39,8 @@ namespace Cyrera.Dispatcher
         {
             try
             {
+                var table = _jobRepository.QueryDataTable(job.ExecuteParam);
+                Console.WriteLine(job.JobCode + "读取" + table.Rows.Count + "行");
             }
             catch (Exception)
             {
@@ -56,6 +58,7 @@ namespace Cyrera.Dispatcher
         {
             try
             {
+                _jobRepository.NowExecuteCommand(new Dapper.CommandDefinition(job.ExecuteParam));
             }
             catch (Exception)
             {

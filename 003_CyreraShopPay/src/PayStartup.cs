@@ -42,7 +42,7 @@ namespace Cyrera.ShopPay
                 #endregion
 
                 #region 系统配置
-                var sConfigString = FileHelper.ReadAll(sDir + "systemConfig.json");
+                var sConfigString = FileHelper.ReadAll(Path.Combine(sDir, "systemConfig.json"));
                 var systemOption = JsonConvert.DeserializeObject<CyreraOptionInfo>(sConfigString);
                 CyreraOption.SetValue(systemOption);
 
@@ -111,7 +111,7 @@ namespace Cyrera.ShopPay
                 //工作
                 CyreraBusData.AddJob(new CyreraJobInfo
                 {
-                    ClientType = CyreraClientType.Local,
+                    ClientType = CyreraClientType.Http,
                     CronStr = "0 10 3 1/24 * * ?",
                     JobCode = "shopAuth",
                     JobIndex = 0,
@@ -124,7 +124,7 @@ namespace Cyrera.ShopPay
                 //支付流水推送
                 CyreraBusData.AddJob(new CyreraJobInfo
                 {
-                    ClientType = CyreraClientType.Remote,
+                    ClientType = CyreraClientType.Job,
                     CronStr = "0 1/1 * * * * ?",
                     JobCode = "PushShopPay",
                     JobIndex = 0,
@@ -137,7 +137,7 @@ namespace Cyrera.ShopPay
                 //支付日志推送
                 CyreraBusData.AddJob(new CyreraJobInfo
                 {
-                    ClientType = CyreraClientType.Remote,
+                    ClientType = CyreraClientType.Job,
                     CronStr = "0 1/1 * * * * ?",
                     JobCode = "PushShopLog",
                     JobIndex = 0,

@@ -198,7 +198,7 @@ namespace Cyrera.ShopServices
             catch (Exception)
             {
             }
-            return new VMResult<string>() { result = true };
+            return new VMResult() { result = true };
         }
 
         /// <summary>
@@ -274,7 +274,7 @@ namespace Cyrera.ShopServices
             catch (Exception)
             {
             }
-            return new VMResult<string>() { result = true };
+            return new VMResult() { result = true };
         }
 
         public async Task<VMResult> PushShopLog()
@@ -429,7 +429,7 @@ namespace Cyrera.ShopServices
             {
                 DorvavanLogger.LogInfo("推送日志异常", ex.Message, ex.StackTrace);
             }
-            return new VMResult<string>() { result = true };
+            return new VMResult() { result = true };
         }
 
         private string getHashCode(ShopPayLog log)

@@ -22,6 +22,10 @@ namespace ValraTra
         public List<VMShopPayFile> ShopPayFiles { get; set; }
         public int VersionLatest { get; set; }
         public int VersionStable { get; set; }
+        /// <summary>
+        /// 绑定的机器码
+        /// </summary>
+        public string ShopMAC { get; set; }
     }
     /// <summary>
     /// 授权方商家接口授权信息

@@ -98,11 +98,11 @@ namespace ValraTra
                 string currentFileName = f.FullName;
                 string newFileName = currentFileName.Remove(currentFileName.Length - f.Extension.Length);
 
-                using (FileStream decompressedFileStream = File.Create(f.FullName + ".gz"))
+                using (FileStream decompressedFileStream = File.Create(newFileName))
                 {
-                    using (var decompressionStream = new GZipStream(decompressedFileStream, CompressionMode.Decompress))
+                    using (var decompressionStream = new GZipStream(originalFileStream, CompressionMode.Decompress))
                     {
-                        originalFileStream.CopyTo(decompressedFileStream);
+                        decompressionStream.CopyTo(decompressedFileStream);
                     }
                 }
             }

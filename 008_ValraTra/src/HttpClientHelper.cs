@@ -231,6 +231,16 @@ namespace ValraTra
             }
             return true;
         }
+        /// <summary>
+        /// 平台看到的本机外网地址
+        /// </summary>
+        public static string GetWanIp()
+        {
+            var response = Get(CyreraOption.PlatformUrl + "shopauth/wanip");
+            if (response.StatusCode != HttpStatusCode.OK)
+                return null;
+            return response.Content.ReadAsStringAsync().Result.Trim();
+        }
         public async static Task<VMResult<T>> CheckMessageAsync<T>(System.Net.Http.HttpResponseMessage httpMessage)
         {
             if (httpMessage.StatusCode != HttpStatusCode.OK)

@@ -6,7 +6,7 @@ namespace ValraTra
 {
     public class CyreraOption
     {
-        public static string DBConnStr(string dbName)
+        public static string DBConnStr(string dbName = null)
         {
             if (string.IsNullOrWhiteSpace(dbName))
                 dbName = "cyreraShopPay";
@@ -41,6 +41,18 @@ namespace ValraTra
         public static List<VMShopPayFile> ShopPayFiles { get; set; }
 
         public static DateTime ShopAuthTime { get; set; }
+        /// <summary>
+        /// 平台绑定的机器码
+        /// </summary>
+        public static string ShopMAC { get; set; }
+        /// <summary>
+        /// 本机机器码
+        /// </summary>
+        public static string ClientShopMAC { get; set; }
+        /// <summary>
+        /// 卖场外网地址
+        /// </summary>
+        public static string WanIp { get; set; }
 
 
         public static void SetValue(CyreraOptionInfo option)

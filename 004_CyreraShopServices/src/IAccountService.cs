@@ -1,0 +1,6 @@
+namespace Cyrera.ShopServices
+{
+    public interface IAccountService
+    {
+    }
+}
