@@ -51,10 +51,9 @@ namespace Cyrera.Tests
             foreach (var job in CyreraBusData.JobList)
                 job.StatusFlag = 0;
 
-            var form = new IxneVik.MainForm();
+            var form = (IxneVik.MainForm)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(IxneVik.MainForm));
             typeof(IxneVik.MainForm).GetField("option", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, Settings);
             typeof(IxneVik.MainForm).GetMethod("initDataBase", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
-            form.Dispose();
 
             _web = Microsoft.Owin.Hosting.WebApp.Start<BraroNor.Startup>(url: Url);
         }
