@@ -42,7 +42,7 @@ stop() {
     [ -f "$run/$p.pid" ] && kill "$(cat "$run/$p.pid")" 2>/dev/null || true
     rm -f "$run/$p.pid"
   done
-  pkill -f "mono-service.*(BraroNor|SylaRel)" 2>/dev/null || true
+  pkill -f "mono-service.*(BraroNor|SylaRel)" 2>/dev/null && sleep 1 && pkill -9 -f "mono-service.*(BraroNor|SylaRel)" 2>/dev/null || true
   rm -f /tmp/BraroNor.exe.lock /tmp/SylaRel.exe.lock
 }
 
@@ -65,10 +65,12 @@ case "${1:-}" in
   stop) stop ;;
   start)
     layout; standins
-    mono-service --debug -l:/tmp/BraroNor.exe.lock -d:"$run/shopPayer" "$run/shopPayer/BraroNor.exe"
-    echo "BraroNor started: curl http://127.0.0.1:8888/shopapi/ShopPay/test" ;;
+    nohup mono-service --debug -l:/tmp/BraroNor.exe.lock -d:"$run/shopPayer" "$run/shopPayer/BraroNor.exe" > "$run/BraroNor.log" 2>&1 &
+    wait_port 8888
+    echo "BraroNor started (output in run/BraroNor.log): curl http://127.0.0.1:8888/shopapi/ShopPay/test" ;;
   monitor)
-    mono-service --debug -l:/tmp/SylaRel.exe.lock -d:"$run/shopPayMonitor" "$run/shopPayMonitor/SylaRel.exe" ;;
+    nohup mono-service --debug -l:/tmp/SylaRel.exe.lock -d:"$run/shopPayMonitor" "$run/shopPayMonitor/SylaRel.exe" > "$run/SylaRel.log" 2>&1 &
+    echo "SylaRel started (output in run/SylaRel.log)" ;;
   ui)
     cd "$run/shopPayUI"
     if [ -n "${DISPLAY:-}" ]; then mono IxneVik.exe; else xvfb-run -a mono IxneVik.exe; fi ;;
