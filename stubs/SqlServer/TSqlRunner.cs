@@ -183,7 +183,7 @@ namespace SqlServerStandIn
                 if (peek.Is("if"))
                 {
                     _p++;
-                    var s = new If { Condition = until(true) };
+                    var s = new If { Condition = until() };
                     s.Then = statement();
                     while (peek != null && peek.Text == ";") _p++;
                     if (peek != null && peek.Is("else")) { _p++; s.Else = statement(); }
@@ -212,11 +212,11 @@ namespace SqlServerStandIn
                     _p = _t.Count;
                     return new Procedure { Name = cleanName(name.ToString().Replace("\"", "")), Body = rest.Groups[2].Value };
                 }
-                return new Simple { Tokens = until(false) };
+                return new Simple { Tokens = until() };
             }
 
-            // Tokens up to the next statement at depth 0 (for a condition: the first starter).
-            private List<Token> until(bool condition)
+            // Tokens up to the next statement at depth 0: a condition ends at the statement it guards.
+            private List<Token> until()
             {
                 var list = new List<Token>();
                 int depth = 0;
@@ -229,7 +229,6 @@ namespace SqlServerStandIn
                         if (!(t.Is("select") && list[0].Is("insert")))
                             break;
                     }
-                    if (condition && depth == 0 && list.Count > 0 && t.Kind == 'w' && Starters.Contains(t.Text)) break;
                     if (t.Text == "(") depth++;
                     if (t.Text == ")") depth--;
                     list.Add(t);

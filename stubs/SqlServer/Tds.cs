@@ -176,7 +176,7 @@ namespace SqlServerStandIn
             string user = field(40), password = field(44, true), database = field(68);
             if (string.IsNullOrEmpty(database)) database = "master";
             if (user != _server.User || password != _server.Password)
-                throw new SqlError(18456, "Login failed for user '" + user + "'.") { };
+                throw new SqlError(18456, "Login failed for user '" + user + "'.");
             if (!_server.DatabaseExists(database))
                 throw new SqlError(4060, "Cannot open database \"" + database + "\" requested by the login. The login failed.");
             _runner = new TSqlRunner(_server, database);

@@ -25,7 +25,13 @@ namespace Cyrera.Tests
             JobCode = code, GroupCode = group, ClientType = CyreraClientType.Sql, StatusFlag = 1, SysParam = "{\"SqlType\":\"" + sqlType + "\"}", ExecuteParam = sql
         };
 
-        private int count(string code) => _jobs.Query<ShopPayLog>(new CommandDefinition("select * from WheelRun where code=@code", new { code })).Count();
+        private static int scalar(string sql, object param)
+        {
+            using (var con = new System.Data.SqlClient.SqlConnection(CyreraOption.DBConnStr()))
+                return con.ExecuteScalar<int>(sql, param);
+        }
+
+        private static int count(string code) => scalar("select count(*) from WheelRun where code=@code", new { code });
 
         [Fact]
         public void IntervalJobRunsItsChildThenItselfAndComesBackOnTheWheel()
@@ -42,11 +48,8 @@ namespace Cyrera.Tests
                 Assert.InRange(root.NextExecutTime, started.AddSeconds(1), started.AddSeconds(3));
                 var until = DateTime.Now.AddSeconds(10);
                 while (DateTime.Now < until && count("root" + tag) == 0) Thread.Sleep(200);
-                using (var con = new System.Data.SqlClient.SqlConnection(CyreraOption.DBConnStr()))
-                {
-                    Assert.Equal(0, con.ExecuteScalar<int>("select min(seq) from WheelRun where code=@c", new { c = "child" + tag }));
-                    Assert.Equal(1, con.ExecuteScalar<int>("select min(seq) from WheelRun where code=@c", new { c = "root" + tag }));
-                }
+                Assert.Equal(0, scalar("select min(seq) from WheelRun where code=@c", new { c = "child" + tag }));
+                Assert.Equal(1, scalar("select min(seq) from WheelRun where code=@c", new { c = "root" + tag }));
                 Thread.Sleep(300);
                 Assert.True(root.NextExecutTime > DateTime.Now, "the root is back on the wheel");
             }

@@ -55,10 +55,8 @@ namespace Cyrera.Tests
             Assert.Equal(HttpStatusCode.OK, status);
             Assert.True((bool)body["result"]);
             Assert.True(DateTime.TryParse((string)body["data"], out _));
-            Assert.Contains(Directory(), x => x.EndsWith(".log"));
+            Assert.Contains(System.IO.Directory.GetFiles(System.IO.Path.Combine(ServiceFixture.Folder, "logs", "Verbose")), x => x.EndsWith(".log"));
         }
-
-        private static IEnumerable<string> Directory() => System.IO.Directory.GetFiles(System.IO.Path.Combine(ServiceFixture.Folder, "logs", "Verbose"));
 
         [Fact]
         public void AuthIsRefusedByThePlatformAndSaysThereIsNoChannel()

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
-using System.Reflection;
 using Xunit;
 
 namespace Cyrera.Tests
@@ -35,9 +34,7 @@ namespace Cyrera.Tests
         {
             var kept = PayLog("setup-" + Guid.NewGuid());
             Assert.True(_logs.SaveShopPayLog(kept));
-            var form = (IxneVik.MainForm)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(IxneVik.MainForm));
-            typeof(IxneVik.MainForm).GetField("option", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, ServiceFixture.Settings);
-            typeof(IxneVik.MainForm).GetMethod("initDataBase", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
+            ServiceFixture.RunDatabaseSetUp();
             using (var con = new SqlConnection(CyreraOption.DBConnStr()))
                 Assert.Equal(2, con.ExecuteScalar<int>("select count(*) from sysobjects where id in (OBJECT_ID('ShopPayLog'), OBJECT_ID('ShopRefundLog'))"));
             Assert.Equal(kept.ShopPayId, _logs.GetShopPayLog(kept.ShopOrderNo).Result.ShopPayId);

@@ -51,11 +51,19 @@ namespace Cyrera.Tests
             foreach (var job in CyreraBusData.JobList)
                 job.StatusFlag = 0;
 
+            RunDatabaseSetUp();
+
+            _web = Microsoft.Owin.Hosting.WebApp.Start<BraroNor.Startup>(url: Url);
+        }
+
+        /// <summary>
+        /// The configuration tool's database set-up (MainForm.initDataBase) with the test settings.
+        /// </summary>
+        public static void RunDatabaseSetUp()
+        {
             var form = (IxneVik.MainForm)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(IxneVik.MainForm));
             typeof(IxneVik.MainForm).GetField("option", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, Settings);
             typeof(IxneVik.MainForm).GetMethod("initDataBase", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
-
-            _web = Microsoft.Owin.Hosting.WebApp.Start<BraroNor.Startup>(url: Url);
         }
 
         public void Dispose()

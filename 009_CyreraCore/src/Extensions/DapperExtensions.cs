@@ -17,11 +17,11 @@ namespace Cyrera.Core
     {
         public static T GetByID<T>(this IDbConnection con, object id) where T : class
         {
-            return con.QueryFirstOrDefault<T>(selectSql<T>() + " WHERE " + quote(keyOf<T>().Name) + "=@id", new { id });
+            return con.QueryFirstOrDefault<T>(selectSql<T>() + " WHERE " + quote(keyOf(typeof(T)).Name) + "=@id", new { id });
         }
         public static Task<T> GetByIDAsync<T>(this IDbConnection con, object id) where T : class
         {
-            return con.QueryFirstOrDefaultAsync<T>(selectSql<T>() + " WHERE " + quote(keyOf<T>().Name) + "=@id", new { id });
+            return con.QueryFirstOrDefaultAsync<T>(selectSql<T>() + " WHERE " + quote(keyOf(typeof(T)).Name) + "=@id", new { id });
         }
         public static IEnumerable<T> GetAll<T>(this IDbConnection con) where T : class
         {
@@ -126,10 +126,6 @@ namespace Cyrera.Core
         private static PropertyInfo[] columnsOf(Type type)
         {
             return type.GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(x => x.CanRead && x.CanWrite).ToArray();
-        }
-        private static PropertyInfo keyOf<T>()
-        {
-            return keyOf(typeof(T));
         }
         private static PropertyInfo keyOf(Type type)
         {
