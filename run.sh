@@ -42,8 +42,15 @@ stop() {
     [ -f "$run/$p.pid" ] && kill "$(cat "$run/$p.pid")" 2>/dev/null || true
     rm -f "$run/$p.pid"
   done
-  pkill -f "mono-service.*(BraroNor|SylaRel)" 2>/dev/null && sleep 1 && pkill -9 -f "mono-service.*(BraroNor|SylaRel)" 2>/dev/null || true
-  rm -f /tmp/BraroNor.exe.lock /tmp/SylaRel.exe.lock
+  for s in BraroNor SylaRel; do # each service by the process id that mono-service wrote into its lock file
+    if [ -s "$run/$s.lock" ]; then
+      pid=$(cat "$run/$s.lock")
+      kill "$pid" 2>/dev/null || true
+      for _ in $(seq 1 25); do kill -0 "$pid" 2>/dev/null || break; sleep 0.2; done
+      kill -9 "$pid" 2>/dev/null || true
+    fi
+    rm -f "$run/$s.lock"
+  done
 }
 
 settings() { # systemConfig.json for this machine, ServiceFolder pointing at run/
@@ -65,11 +72,11 @@ case "${1:-}" in
   stop) stop ;;
   start)
     layout; standins
-    nohup mono-service --debug -l:/tmp/BraroNor.exe.lock -d:"$run/shopPayer" "$run/shopPayer/BraroNor.exe" > "$run/BraroNor.log" 2>&1 &
+    nohup mono-service --debug -l:"$run/BraroNor.lock" -d:"$run/shopPayer" "$run/shopPayer/BraroNor.exe" > "$run/BraroNor.log" 2>&1 &
     wait_port 8888
     echo "BraroNor started (output in run/BraroNor.log): curl http://127.0.0.1:8888/shopapi/ShopPay/test" ;;
   monitor)
-    nohup mono-service --debug -l:/tmp/SylaRel.exe.lock -d:"$run/shopPayMonitor" "$run/shopPayMonitor/SylaRel.exe" > "$run/SylaRel.log" 2>&1 &
+    nohup mono-service --debug -l:"$run/SylaRel.lock" -d:"$run/shopPayMonitor" "$run/shopPayMonitor/SylaRel.exe" > "$run/SylaRel.log" 2>&1 &
     echo "SylaRel started (output in run/SylaRel.log)" ;;
   ui)
     cd "$run/shopPayUI"

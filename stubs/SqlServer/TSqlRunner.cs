@@ -16,7 +16,7 @@ namespace SqlServerStandIn
     public class TSqlRunner : IDisposable
     {
         private static readonly HashSet<string> Starters = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
-        { "select", "insert", "update", "delete", "create", "alter", "drop", "if", "begin", "end", "else", "use", "commit", "rollback", "exec", "execute", "truncate" };
+        { "select", "insert", "update", "delete", "create", "alter", "drop", "if", "begin", "end", "else", "exec", "execute", "truncate" };
 
         private static readonly HashSet<string> TypeNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         { "bigint", "int", "smallint", "tinyint", "bit", "datetime", "datetime2", "date", "smalldatetime", "numeric", "decimal", "float", "real", "money", "varchar", "nvarchar", "char", "nchar", "text", "ntext", "uniqueidentifier", "varbinary" };
@@ -32,7 +32,6 @@ namespace SqlServerStandIn
 
         private void open(string database)
         {
-            _db?.Dispose();
             _db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = _server.PathOf(database), DefaultTimeout = 30 }.ToString());
             _db.Open();
             _db.CreateFunction("GETDATE", () => Reader.text(DateTime.Now));
@@ -189,7 +188,7 @@ namespace SqlServerStandIn
                     if (peek != null && peek.Is("else")) { _p++; s.Else = statement(); }
                     return s;
                 }
-                if (peek.Is("begin") && !(_p + 1 < _t.Count && (_t[_p + 1].Is("tran") || _t[_p + 1].Is("transaction"))))
+                if (peek.Is("begin"))
                 {
                     _p++;
                     var b = new Block();
@@ -290,11 +289,6 @@ namespace SqlServerStandIn
         {
             if (t.Count == 0) return;
             string first = t[0].Text.ToLowerInvariant(), second = t.Count > 1 ? t[1].Text.ToLowerInvariant() : "";
-            if (first == "use") { useDatabase(t[1].Text.Trim('"')); return; }
-            if (first == "set" || first == "print") return;
-            if ((first == "begin" && (second == "tran" || second == "transaction"))) { Begin(); return; }
-            if (first == "commit") { Commit(); return; }
-            if (first == "rollback") { Rollback(); return; }
             if (first == "create" && second == "database")
             {
                 var name = t[2].Text.Trim('"');
@@ -327,7 +321,7 @@ namespace SqlServerStandIn
                 return;
             }
             var sql = translate(t);
-            if (first == "select" || first == "with")
+            if (first == "select")
                 _output(new StatementResult { Result = query(sql) });
             else
             {
@@ -335,12 +329,6 @@ namespace SqlServerStandIn
                 bool dml = first == "insert" || first == "update" || first == "delete";
                 _output(new StatementResult { Count = dml ? count : (long?)null });
             }
-        }
-
-        private void useDatabase(string name)
-        {
-            if (!_server.DatabaseExists(name)) throw new SqlError(911, "Database '" + name + "' does not exist.");
-            open(name);
         }
 
         /// <summary>Rewrites one T-SQL statement's tokens as SQLite SQL.</summary>
@@ -379,7 +367,6 @@ namespace SqlServerStandIn
                     depth++;
                     i += 2; continue;
                 }
-                if (k.Is("isnull")) { outTokens.Add("IFNULL"); continue; }
                 // [type] in CREATE TABLE: unquoted, so the declared type keeps its (p, s)
                 if ((k.Kind == 'q' || k.Kind == 'w') && tokens[0].Is("create") && TypeNames.Contains(k.Text.Trim('"')))
                 {
@@ -390,7 +377,6 @@ namespace SqlServerStandIn
                     outTokens.Add(type);
                     continue;
                 }
-                if (k.Is("len")) { outTokens.Add("LENGTH"); continue; }
                 outTokens.Add(k.Text);
             }
             while (limits.Count > 0) outTokens.Add("LIMIT " + limits.Pop().limit);

@@ -313,16 +313,7 @@ namespace SqlServerStandIn
             byte type = Byte();
             switch (type)
             {
-                case 0x1F: return null;
-                case 0x30: return (long)Byte();
-                case 0x32: return (long)Byte();
-                case 0x34: return (long)BitConverter.ToInt16(Bytes(2), 0);
-                case 0x38: return (long)BitConverter.ToInt32(Bytes(4), 0);
-                case 0x7F: return BitConverter.ToInt64(Bytes(8), 0);
-                case 0x3B: return (double)BitConverter.ToSingle(Bytes(4), 0);
-                case 0x3E: return BitConverter.ToDouble(Bytes(8), 0);
-                case 0x3D: return datetime(Bytes(8));
-                case 0x26: case 0x68: case 0x6D: case 0x6F: case 0x6E: case 0x24:
+                case 0x26: case 0x68: case 0x6F:
                     {
                         Byte();
                         int len = Byte();
@@ -330,15 +321,12 @@ namespace SqlServerStandIn
                         var v = Bytes(len);
                         switch (type)
                         {
-                            case 0x26: return len == 1 ? v[0] : len == 2 ? BitConverter.ToInt16(v, 0) : len == 4 ? BitConverter.ToInt32(v, 0) : BitConverter.ToInt64(v, 0);
+                            case 0x26: return len == 2 ? BitConverter.ToInt16(v, 0) : len == 4 ? BitConverter.ToInt32(v, 0) : BitConverter.ToInt64(v, 0);
                             case 0x68: return (long)v[0];
-                            case 0x6D: return len == 4 ? BitConverter.ToSingle(v, 0) : BitConverter.ToDouble(v, 0);
-                            case 0x6F: return datetime(v);
-                            case 0x24: return new Guid(v).ToString();
-                            default: return len == 4 ? BitConverter.ToInt32(v, 0) / 10000.0 : (((long)BitConverter.ToInt32(v, 0) << 32) | BitConverter.ToUInt32(v, 4)) / 10000.0;
+                            default: return datetime(v);
                         }
                     }
-                case 0x6A: case 0x6C:
+                case 0x6C:
                     {
                         Byte(); Byte(); int scale = Byte();
                         int len = Byte();
@@ -348,54 +336,13 @@ namespace SqlServerStandIn
                         var value = (decimal)magnitude / (decimal)Math.Pow(10, scale);
                         return (double)(v[0] == 1 ? value : -value);
                     }
-                case 0x28:
+                case 0xE7:
                     {
-                        int len = Byte();
-                        if (len == 0) return null;
-                        var v = Bytes(3);
-                        return text(new DateTime(1, 1, 1).AddDays(v[0] | v[1] << 8 | v[2] << 16));
-                    }
-                case 0x29: case 0x2A: case 0x2B:
-                    {
-                        int scale = Byte();
-                        int len = Byte();
-                        if (len == 0) return null;
-                        var v = Bytes(len);
-                        int timeLength = scale <= 2 ? 3 : scale <= 4 ? 4 : 5;
-                        long units = 0;
-                        for (int i = timeLength - 1; i >= 0; i--) units = units << 8 | v[i];
-                        var time = TimeSpan.FromTicks(units * (long)Math.Pow(10, 7 - scale));
-                        if (type == 0x29) return time.ToString();
-                        int days = v[timeLength] | v[timeLength + 1] << 8 | v[timeLength + 2] << 16;
-                        return text(new DateTime(1, 1, 1).AddDays(days).Add(time));
-                    }
-                case 0xA7: case 0xAF: case 0xE7: case 0xEF: case 0xA5: case 0xAD:
-                    {
-                        int max = UShort();
-                        bool unicode = type == 0xE7 || type == 0xEF, binary = type == 0xA5 || type == 0xAD;
-                        if (!binary) Bytes(5);
-                        byte[] data;
-                        if (max == 0xFFFF)
-                        {
-                            ulong total = BitConverter.ToUInt64(Bytes(8), 0);
-                            if (total == ulong.MaxValue) return null;
-                            var ms = new MemoryStream();
-                            while (true)
-                            {
-                                int chunk = BitConverter.ToInt32(Bytes(4), 0);
-                                if (chunk == 0) break;
-                                ms.Write(Bytes(chunk), 0, chunk);
-                            }
-                            data = ms.ToArray();
-                        }
-                        else
-                        {
-                            int len = UShort();
-                            if (len == 0xFFFF) return null;
-                            data = Bytes(len);
-                        }
-                        if (binary) return data;
-                        return unicode ? Encoding.Unicode.GetString(data) : Encoding.Latin1.GetString(data);
+                        UShort(); // max length
+                        Bytes(5); // collation
+                        int len = UShort();
+                        if (len == 0xFFFF) return null;
+                        return Encoding.Unicode.GetString(Bytes(len));
                     }
                 default:
                     throw new SqlError(8016, "Unsupported parameter type 0x" + type.ToString("X2"));

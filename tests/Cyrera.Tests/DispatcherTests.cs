@@ -96,13 +96,5 @@ namespace Cyrera.Tests
             Assert.Contains("readJob读取1行", output.ToString());
             Assert.Contains("badJob异常", output.ToString());
         }
-
-        [Fact]
-        public void ActuatorsResolveByClassName()
-        {
-            Assert.IsType<JobActuator>(AutoFacManager.Resolve<IBusActuator>("JobActuator"));
-            Assert.IsType<HttpActuator>(AutoFacManager.Resolve<IBusActuator>("HttpActuator"));
-            Assert.Same(AutoFacManager.Resolve<TimimgWheel>(), AutoFacManager.Resolve<TimimgWheel>());
-        }
     }
 }

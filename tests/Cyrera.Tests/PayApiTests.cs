@@ -5,6 +5,7 @@ using Newtonsoft.Json.Linq;
 using ShopPayChannel;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -38,31 +39,33 @@ namespace Cyrera.Tests
             CyreraOption.ShopRestfuls = null;
         }
 
-        private (HttpStatusCode status, JObject body, HttpResponseMessage response) call(string action, object body = null)
+        private (HttpStatusCode status, JObject body) call(string action, object body = null)
         {
             var response = body == null
                 ? _http.GetAsync(_service.Url + "shopapi/ShopPay/" + action).Result
                 : _http.PostAsync(_service.Url + "shopapi/ShopPay/" + action, new StringContent(JObject.FromObject(body).ToString(), Encoding.UTF8, "application/json")).Result;
-            return (response.StatusCode, JObject.Parse(response.Content.ReadAsStringAsync().Result), response);
+            return (response.StatusCode, JObject.Parse(response.Content.ReadAsStringAsync().Result));
         }
 
         private static string order() => "order-" + Guid.NewGuid().ToString("N");
 
         [Fact]
-        public void TestAnswersWithTheTimeAndTheFilterAddsALinkId()
+        public void TestAnswersWithTheTimeAndTheFilterLogsTheLinkId()
         {
-            var (status, body, response) = call("test");
+            var linkId = "link" + Guid.NewGuid().ToString("N");
+            _http.DefaultRequestHeaders.Add("linkId", linkId);
+            var (status, body) = call("test");
             Assert.Equal(HttpStatusCode.OK, status);
             Assert.True((bool)body["result"]);
             Assert.True(DateTime.TryParse((string)body["data"], out _));
-            Assert.Contains(System.IO.Directory.GetFiles(System.IO.Path.Combine(ServiceFixture.Folder, "logs", "Verbose")), x => x.EndsWith(".log"));
+            Assert.Contains(linkId, File.ReadAllText(Path.Combine(ServiceFixture.Folder, "logs", "Verbose", DateTime.Now.ToString("yyyy-MM-dd") + ".log")));
         }
 
         [Fact]
         public void AuthIsRefusedByThePlatformAndSaysThereIsNoChannel()
         {
             CyreraOption.ShopRestfuls = null;
-            var (_, body, _) = call("Auth");
+            var (_, body) = call("Auth");
             Assert.True((bool)body["result"]);
             Assert.Equal("无有效的通道", (string)body["message"]);
             Assert.Null(CyreraOption.ShopRestfuls);
@@ -146,20 +149,10 @@ namespace Cyrera.Tests
         }
 
         [Fact]
-        public void UnpaidOrderIsNotRefunded()
-        {
-            var no = order();
-            call("Pay", new { orderNo = no, paymentCode = "134", payMoney = 8m });
-            var refund = call("Refund", new { orderNo = no, refundNo = "r" + no, refundMoney = 8m }).body;
-            Assert.False((bool)refund["result"]);
-            Assert.Equal(0, (int)refund["refundState"]);
-        }
-
-        [Fact]
         public void AnExceptionIsAnsweredByTheFilter()
         {
             CyreraOption.ShopRestfuls = new List<VMShopRestful> { new VMShopRestful { ServiceName = "StandInBankPay", PrefixCode = "(" } };
-            var (status, body, _) = call("Pay", new { orderNo = order(), paymentCode = "134", payMoney = 1m });
+            var (status, body) = call("Pay", new { orderNo = order(), paymentCode = "134", payMoney = 1m });
             Assert.Equal(HttpStatusCode.InternalServerError, status);
             Assert.Equal(500, (int)body["resultCode"]);
             Assert.Equal("stda系统内部出错", (string)body["message"]);

@@ -83,7 +83,7 @@ namespace Cyrera.Tests
             CyreraOption.ServiceFolder = folder;
             try
             {
-                new ShopAuthFileService().DownloadRestfulsFiles("", 0);
+                ShopAuthFile.DownloadRestfulsFiles("", 0);
             }
             finally
             {

@@ -20,6 +20,7 @@ namespace Cyrera.Tests
         public readonly string Url = "http://127.0.0.1:18888/";
         public readonly string StartUrl;
         public readonly DateTime RunAt;
+        public readonly DateTime ScheduledAt;
         private readonly IDisposable _web;
 
         public static CyreraOptionInfo Settings => new CyreraOptionInfo
@@ -48,6 +49,7 @@ namespace Cyrera.Tests
             var until = DateTime.Now.AddSeconds(10);
             while (DateTime.Now < until && CyreraBusData.JobList.Where(x => string.IsNullOrEmpty(x.GroupCode)).Count(x => x.NextExecutTime > DateTime.MinValue) < 3)
                 System.Threading.Thread.Sleep(100);
+            ScheduledAt = DateTime.Now;
             foreach (var job in CyreraBusData.JobList)
                 job.StatusFlag = 0;
 
