@@ -37,19 +37,15 @@ standins() {
   wait_port 14330; wait_port 18080
 }
 
-stop() {
-  for p in sqlserver platform; do
-    [ -f "$run/$p.pid" ] && kill "$(cat "$run/$p.pid")" 2>/dev/null || true
-    rm -f "$run/$p.pid"
-  done
-  for s in BraroNor SylaRel; do # each service by the process id that mono-service wrote into its lock file
-    if [ -s "$run/$s.lock" ]; then
-      pid=$(cat "$run/$s.lock")
+stop() { # each process by the id in its pid file, or in the lock file that mono-service wrote
+  for f in sqlserver.pid platform.pid BraroNor.lock SylaRel.lock; do
+    if [ -s "$run/$f" ]; then
+      pid=$(cat "$run/$f")
       kill "$pid" 2>/dev/null || true
       for _ in $(seq 1 25); do kill -0 "$pid" 2>/dev/null || break; sleep 0.2; done
       kill -9 "$pid" 2>/dev/null || true
     fi
-    rm -f "$run/$s.lock"
+    rm -f "$run/$f"
   done
 }
 
