@@ -29,11 +29,10 @@ namespace Cyrera.Dispatcher
                 return JobList.FirstOrDefault(x => x.JobCode == jobCode && string.IsNullOrWhiteSpace(x.GroupCode) && !string.IsNullOrWhiteSpace(x.ExecuteParam) && x.StatusFlag > 0);
         }
         /// <summary>
-        /// Children of a group, in JobIndex order. StatusFlag is not checked here, so disabled
-        /// children are still returned and run.
+        /// Enabled children of a group (StatusFlag above zero), in JobIndex order.
         /// </summary>
         public static CyreraJobInfo[] GetJobs(string groupCode) {
-            return JobList.Where(x => x.GroupCode == groupCode && !string.IsNullOrWhiteSpace(x.ExecuteParam)).OrderBy(x=>x.JobIndex).ToArray();
+            return JobList.Where(x => x.GroupCode == groupCode && !string.IsNullOrWhiteSpace(x.ExecuteParam) && x.StatusFlag > 0).OrderBy(x=>x.JobIndex).ToArray();
         }
         /// <summary>
         /// 获取全部

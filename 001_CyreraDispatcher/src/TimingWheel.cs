@@ -63,9 +63,9 @@ namespace Cyrera.Dispatcher
                 while (true) {
                     System.Threading.Thread.Sleep(600 * 1000);
 
-                    // Skips jobs whose code is in QueueJob with either value. A job whose entry is
-                    // false is therefore not picked up again by this loop.
-                    jobs = CyreraBusData.GetJobs()?.Where(x => !QueueJob.ContainsKey(x.JobCode)).ToArray();
+                    // Skips only jobs that wait on the wheel (entry true). A job whose entry is false,
+                    // such as a daily job parked one hour ahead, is picked up again by this loop.
+                    jobs = CyreraBusData.GetJobs()?.Where(x => !QueueJob.TryGetValue(x.JobCode, out bool queued) || !queued).ToArray();
                     if (jobs != null && jobs.Any()) {
                             foreach (var item in jobs) {
                             if (DateTimeHelper.SecondsSubtract(DateTime.Now, item.NextExecutTime) > 600) {
@@ -83,14 +83,21 @@ namespace Cyrera.Dispatcher
         /// 开启轮詢
         /// </summary>
         public void RunJob() {
-            // Samples the wheel once per second. Sleep drift can skip a second, and a skipped slot
-            // is never read by the poller. The next tick's clearQueue wipes the previous 59 slots,
-            // so a job in a skipped slot is dropped.
+            // Samples the wheel once per second. A second skipped by sleep drift is published on
+            // the next tick, before clearQueue wipes the previous 59 slots.
             Thread checkThread = new Thread(() => {
+                uint lastTime = time2Scale(DateTime.Now);
                 while (true) {
                     try {
                         //计算当前时分秒对应还有多少秒
                         uint time = time2Scale(DateTime.Now);
+                        uint gap = (time + maxScaleTime - lastTime) % maxScaleTime;
+                        for (uint i = 1; i < gap && gap <= 60; i++) {
+                            uint skipped = (lastTime + i) % maxScaleTime;
+                            if (!JobScaleQueue[skipped].IsEmpty)
+                                publishTask(skipped);
+                        }
+                        lastTime = time;
                         // A uint is always >= 0, so only the key check matters.
                         if (time >=0 && JobScaleQueue.ContainsKey(time)) {
                             if (JobScaleQueue[time].IsEmpty) {
@@ -160,7 +167,7 @@ namespace Cyrera.Dispatcher
                 //队列数据可能会有重复数据，由于是异步执行，执行中间会计算下次执行时间放到时间轮上，有可能执行还没结束重复pull了。
             }
             // Runs the jobs off the poller's task, so a long Execute never holds up the dequeue.
-            // An exception ends this batch, and the jobs left in it are neither run nor requeued.
+            // An actuator's exception is written out, and the batch goes on and requeues its jobs.
             Task.Run(() => {
                 foreach (var curJobCode in _mapJob.Keys) {
                     var curJobItem = _mapJob[curJobCode];
@@ -204,7 +211,11 @@ namespace Cyrera.Dispatcher
                         if (actuator == null)
                             continue;
 
-                        actuator.Execute(curItem);
+                        try {
+                            actuator.Execute(curItem);
+                        } catch (Exception ex) {
+                            Console.WriteLine(curItem.JobCode + "执行异常:" + ex.Message);
+                        }
                     }
 
                     //把当前任务重新放入时间轮

@@ -80,21 +80,20 @@ namespace Cyrera.Repository
             }
         }
         /// <summary>
-        /// commandTimeout is accepted here but not passed on, so the call runs with the provider's
-        /// default timeout whatever value is given.
+        /// commandTimeout is passed on; null keeps the provider's default timeout.
         /// </summary>
         public IEnumerable<T> GetByStoredProcedure<T>(string name, object param, int? commandTimeout = default(int?)) where T : class
         {
             using (IDbConnection con = new SqlConnection(CyreraOption.DBConnStr()))
             {
-                return con.GetByStoredProcedure<T>(name, param);
+                return con.GetByStoredProcedure<T>(name, param, commandTimeout);
             }
         }
         public async Task<IEnumerable<T>> GetByStoredProcedureAsync<T>(string name, object param, int? commandTimeout = default(int?)) where T : class
         {
             using (IDbConnection con = new SqlConnection(CyreraOption.DBConnStr()))
             {
-                return await con.GetByStoredProcedureAsync<T>(name, param);
+                return await con.GetByStoredProcedureAsync<T>(name, param, commandTimeout);
             }
         }
 
@@ -145,32 +144,31 @@ namespace Cyrera.Repository
             }
         }
         /// <summary>
-        /// Only the text and parameters of the CommandDefinition are used; its transaction,
-        /// timeout, command type and flags are dropped.
+        /// The whole CommandDefinition goes to Dapper: text, parameters, transaction, timeout,
+        /// command type and flags.
         /// </summary>
         public IEnumerable<T> Query<T>(CommandDefinition command) where T : class
         {
             using (IDbConnection con = new SqlConnection(CyreraOption.DBConnStr()))
             {
-                return con.GetBySQL<T>(command.CommandText, command.Parameters);
+                return con.Query<T>(command);
             }
         }
         public async Task<IEnumerable<T>> QueryAsync<T>(CommandDefinition command) where T : class
         {
             using (IDbConnection con = new SqlConnection(CyreraOption.DBConnStr()))
             {
-                return await con.GetBySQLAsync<T>(command.CommandText, command.Parameters);
+                return await con.QueryAsync<T>(command);
             }
         }
         /// <summary>
-        /// The connection is not opened here; the command text and parameters go to Dapper with no
-        /// transaction and the default timeout.
+        /// The connection is not opened here; the whole CommandDefinition goes to Dapper.
         /// </summary>
         public void Execute(CommandDefinition command)
         {
             using (IDbConnection con = new SqlConnection(CyreraOption.DBConnStr()))
             {
-                SqlMapper.Execute(con, command.CommandText, command.Parameters);
+                SqlMapper.Execute(con, command);
             }
         }
         public void Insert<T>(T entity)
@@ -225,7 +223,7 @@ namespace Cyrera.Repository
             using (IDbConnection con = new SqlConnection(CyreraOption.DBConnStr()))
             {
                 // Returns null when there are no rows and throws when more than one row matches.
-                return await SqlMapper.QuerySingleOrDefaultAsync<T>(con, command.CommandText, command.Parameters);
+                return await SqlMapper.QuerySingleOrDefaultAsync<T>(con, command);
             }
 
         }
@@ -429,15 +427,14 @@ namespace Cyrera.Repository
                 SqlException sqlEx = (SqlException)ex;
                 // SQL Server numbers user-defined errors from 50000 up, such as RAISERROR with a
                 // custom message, so these map to DataAccessCustomException and system errors map
-                // to DataAccessException. Only the message is kept and the original exception is
-                // not attached as inner.
+                // to DataAccessException. The original exception is attached as inner.
                 if (sqlEx.Number >= 50000)
                 {
-                    ex = new DataAccessCustomException(ex.Message);
+                    ex = new DataAccessCustomException(ex.Message, ex);
                 }
                 else
                 {
-                    ex = new DataAccessException(ex.Message);
+                    ex = new DataAccessException(ex.Message, ex);
                 }
             }
             // Any other exception type is rethrown unchanged, but throwing it from here resets its

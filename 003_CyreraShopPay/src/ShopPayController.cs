@@ -425,7 +425,7 @@ namespace Cyrera.ShopPay
 
                 for (int i = 0; i < request.goods.Length; i++)
                 {
-                    if (request.goods[i].quantity.Contains("."))
+                    if (request.goods[i].quantity != null && request.goods[i].quantity.Contains("."))
                     {
                         try
                         {

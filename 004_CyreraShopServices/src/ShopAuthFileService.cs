@@ -66,6 +66,8 @@ namespace Cyrera.ShopServices
                 {
                     httpClient.DefaultRequestHeaders.Add("clientId", shopClientId);
                 });
+            if (!result)
+                throw new HttpRequestException("下载接口文件更新包失败");
             //3.解压文件到payPack
             GZipStreamHelper.Decompress(CyreraOption.ServiceFolder + "payPack.zip", CyreraOption.ServiceFolder + "payPack\\");
 

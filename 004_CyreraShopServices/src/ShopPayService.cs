@@ -190,8 +190,9 @@ namespace Cyrera.ShopServices
                         //随机等待1-3秒，避免线程堵塞
                         Thread.Sleep(_r.Next(1000, 3000));
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        return new VMResult() { result = false, message = ex.Message };
                     }
                 }
             }
@@ -266,8 +267,9 @@ namespace Cyrera.ShopServices
                         //随机等待1-3秒，避免线程堵塞
                         Thread.Sleep(_r.Next(1000, 3000));
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        return new VMResult() { result = false, message = ex.Message };
                     }
                 }
             }
@@ -428,6 +430,7 @@ namespace Cyrera.ShopServices
             catch (Exception ex)
             {
                 DorvavanLogger.LogInfo("推送日志异常", ex.Message, ex.StackTrace);
+                return new VMResult() { result = false, message = ex.Message };
             }
             return new VMResult() { result = true };
         }

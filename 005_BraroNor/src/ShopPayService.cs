@@ -55,12 +55,22 @@ namespace BraroNor
                             System.ServiceProcess.ServiceController sc = new System.ServiceProcess.ServiceController("SylaRel");
                             // CanStop is false when the monitor is stopped, so this starts it; a
                             // missing service throws and skips this pass.
-                            if (!sc.CanStop)
+                            try
                             {
-                                sc.Start();
-                                sc.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Running);//等待直到服务运行状态
+                                if (!sc.CanStop)
+                                {
+                                    sc.Start();
+                                    sc.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));//等待直到服务运行状态
+                                }
                             }
-                            sc.Close();
+                            finally
+                            {
+                                sc.Close();
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            Console.WriteLine(ex.Message);
                         }
                         finally
                         {

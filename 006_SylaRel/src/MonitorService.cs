@@ -51,12 +51,18 @@ namespace SylaRel
                         ServiceController monitorService = new ServiceController(CyreraOption.ServiceName);
                         // CanStop is false when the service is stopped or still starting, so it is
                         // treated as not running.
-                        if (monitorService.CanStop == false)//判断本地监听服务是否启动，如果没有启动则启动本地监听服务。
+                        try
                         {
-                            monitorService.Start();
-                            monitorService.WaitForStatus(ServiceControllerStatus.Running);
+                            if (monitorService.CanStop == false)//判断本地监听服务是否启动，如果没有启动则启动本地监听服务。
+                            {
+                                monitorService.Start();
+                                monitorService.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
+                            }
                         }
-                        monitorService.Close();
+                        finally
+                        {
+                            monitorService.Close();
+                        }
                     }
                     catch (Exception ex)
                     {

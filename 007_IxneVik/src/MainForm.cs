@@ -429,7 +429,12 @@ namespace IxneVik
                 txt_ServiceFolder.Text = CyreraOption.ServiceFolder;
                 txt_ServiceName.Text = CyreraOption.ServiceName;
 
-                loadVersion();
+                try
+                {
+                    loadVersion();
+                }
+                catch (Exception) {          //版本获取失败不影响已加载的配置
+                }
                 #endregion
             }
             catch (Exception)
@@ -533,9 +538,9 @@ namespace IxneVik
                     }
                 }
                 #endregion
-                ShopAuthFile.GetShopAuth(CyreraOption.ShopClientId);
+                ShopAuthFile.GetShopAuth(option.ShopClientId);
 
-                ShopAuthFile.DownloadRestfulsFiles(CyreraOption.ShopClientId, 0);
+                ShopAuthFile.DownloadRestfulsFiles(option.ShopClientId, 0);
 
                 #region 启动服务
                 using (ServiceController sc = new ServiceController(option.ServiceName))
@@ -578,9 +583,9 @@ namespace IxneVik
                 }
                 #endregion
 
-                var result = ShopAuthFile.GetShopAuth(CyreraOption.ShopClientId);
+                var result = ShopAuthFile.GetShopAuth(option.ShopClientId);
 
-                ShopAuthFile.DownloadRestfulsFiles(CyreraOption.ShopClientId, CyreraOption.VersionStable);
+                ShopAuthFile.DownloadRestfulsFiles(option.ShopClientId, CyreraOption.VersionStable);
 
                 #region 启动服务
                 using (ServiceController sc = new ServiceController(option.ServiceName))
@@ -618,13 +623,15 @@ namespace IxneVik
                 sbBat.AppendLine(string.Format("sc create {0} binpath= \"{1}.exe\" start= AUTO displayname= \"{0}\"", option.ServiceName, option.ServiceFolder + "shopPayer\\" + option.ServiceName));
                 sbBat.AppendLine(string.Format("sc create SylaRel binpath= \"{0}shopPayMonitor\\SylaRel.exe\" start= AUTO displayname= \"SylaRel\"", option.ServiceFolder));
                 FileHelper.FileCreate(option.ServiceFolder + "Install.bat", sbBat.ToString());
-                Process process = new Process();
-                process.StartInfo.FileName = option.ServiceFolder + "Install.bat";
-                process.StartInfo.UseShellExecute = false;
-                process.StartInfo.CreateNoWindow = true;
-                process.Start();
-                process.WaitForExit(100);
-                MessageBox.Show("成功");
+                using (Process process = new Process())
+                {
+                    process.StartInfo.FileName = option.ServiceFolder + "Install.bat";
+                    process.StartInfo.UseShellExecute = false;
+                    process.StartInfo.CreateNoWindow = true;
+                    process.Start();
+                    process.WaitForExit();
+                    MessageBox.Show(process.ExitCode == 0 ? "成功" : "服务安装出错");
+                }
             }
             catch (Exception)
             {
@@ -645,13 +652,15 @@ namespace IxneVik
                 StringBuilder sbBat = new StringBuilder();
                 sbBat.AppendLine(string.Format("sc delete {0}", option.ServiceName));
                 FileHelper.FileCreate(option.ServiceFolder + "UnInstall.bat", sbBat.ToString());
-                Process process = new Process();
-                process.StartInfo.FileName = option.ServiceFolder + "UnInstall.bat";
-                process.StartInfo.UseShellExecute = false;
-                process.StartInfo.CreateNoWindow = true;
-                process.Start();
-                process.WaitForExit(100);
-                MessageBox.Show("成功");
+                using (Process process = new Process())
+                {
+                    process.StartInfo.FileName = option.ServiceFolder + "UnInstall.bat";
+                    process.StartInfo.UseShellExecute = false;
+                    process.StartInfo.CreateNoWindow = true;
+                    process.Start();
+                    process.WaitForExit();
+                    MessageBox.Show(process.ExitCode == 0 ? "成功" : "服务卸载出错");
+                }
             }
             catch (Exception)
             {
@@ -708,7 +717,6 @@ namespace IxneVik
             {
                 madeCyreraOption();
                 option.VersionStable = CyreraOption.VersionStable;
-                option.VersionCurrent = CyreraOption.VersionCurrent;
                 CyreraOption.SetValue(option);
                 FileHelper.FileCreate(option.ServiceFolder + "shopPayUI\\systemConfig.json", Newtonsoft.Json.JsonConvert.SerializeObject(option));
                 FileHelper.FileCreate(option.ServiceFolder + "shopPayer\\systemConfig.json", Newtonsoft.Json.JsonConvert.SerializeObject(option));

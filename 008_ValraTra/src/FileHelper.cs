@@ -76,7 +76,7 @@ namespace ValraTra
             {
                 fList.Add(finfo.FullName);
             }
-            foreach (var dirInfo in fileinfo.Where(x => x is System.IO.DirectoryInfo))  //判断是否是文件夹
+            foreach (var dirInfo in fileinfo.Where(x => isDeep && x is System.IO.DirectoryInfo))  //判断是否是文件夹
             {
                 fList = GetFiles(dirInfo.FullName, fList, isDeep);
             }

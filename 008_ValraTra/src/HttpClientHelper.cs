@@ -223,6 +223,8 @@ namespace ValraTra
                             }
                         }
                     }
+                    else
+                        return false;
                 }
                 catch
                 {

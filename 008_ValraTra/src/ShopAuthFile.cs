@@ -39,10 +39,11 @@ namespace ValraTra
             FileHelper.CopyFile(CyreraOption.ServiceFolder + "shopPayer\\", CyreraOption.ServiceFolder + "packBak\\", "*.dll");
             FileHelper.CopyFile(CyreraOption.ServiceFolder + "shopPayer\\", CyreraOption.ServiceFolder + "packBak\\", "*.json");
 
-            HttpClientHelper.DownloadFile(CyreraOption.PlatformUrl+ "shopauth/downloadzip?versionNo="+versionNo, CyreraOption.ServiceFolder + "payPack.zip", (httpClient) =>
+            if (!HttpClientHelper.DownloadFile(CyreraOption.PlatformUrl+ "shopauth/downloadzip?versionNo="+versionNo, CyreraOption.ServiceFolder + "payPack.zip", (httpClient) =>
             {
                 httpClient.DefaultRequestHeaders.Add("clientId", shopClientId);
-            });
+            }))
+                throw new System.Net.Http.HttpRequestException("下载接口文件更新包失败");
             GZipStreamHelper.Decompress(CyreraOption.ServiceFolder + "payPack.zip", CyreraOption.ServiceFolder + "payPack\\");
             System.IO.File.Delete(CyreraOption.ServiceFolder + "payPack.zip");
             FileHelper.CopyFile(CyreraOption.ServiceFolder + "payPack\\", CyreraOption.ServiceFolder + "shopPayer\\", "*.dll");

@@ -34,12 +34,18 @@ namespace Cyrera.Tests
         private static int count(string code) => scalar("select count(*) from WheelRun where code=@code", new { code });
 
         [Fact]
-        public void IntervalJobRunsItsChildThenItselfAndComesBackOnTheWheel()
+        public void IntervalJobRunsItsEnabledChildrenThenItselfAndComesBackOnTheWheelWhenAChildThrows()
         {
             var tag = Guid.NewGuid().ToString("N").Substring(0, 8);
             var root = sqlJob("root" + tag, null, "write", "INSERT INTO WheelRun(seq, code) SELECT COUNT(1), 'root" + tag + "' FROM WheelRun where code like '%" + tag + "'");
             root.IntervalSeconds = 2;
             CyreraBusData.AddJob(root);
+            var broken = sqlJob("broken" + tag, "root" + tag, "write", "INSERT INTO WheelRun(seq, code) VALUES (0, 'broken" + tag + "')");
+            broken.SysParam = "write";
+            CyreraBusData.AddJob(broken);
+            var disabled = sqlJob("disabled" + tag, "root" + tag, "write", "INSERT INTO WheelRun(seq, code) VALUES (0, 'disabled" + tag + "')");
+            disabled.StatusFlag = 0;
+            CyreraBusData.AddJob(disabled);
             CyreraBusData.AddJob(sqlJob("child" + tag, "root" + tag, "write", "INSERT INTO WheelRun(seq, code) SELECT COUNT(1), 'child" + tag + "' FROM WheelRun where code like '%" + tag + "'"));
             var started = DateTime.Now;
             AutoFacManager.Resolve<TimimgWheel>().RunConfig();
@@ -50,6 +56,7 @@ namespace Cyrera.Tests
                 while (DateTime.Now < until && count("root" + tag) == 0) Thread.Sleep(200);
                 Assert.Equal(0, scalar("select min(seq) from WheelRun where code=@c", new { c = "child" + tag }));
                 Assert.Equal(1, scalar("select min(seq) from WheelRun where code=@c", new { c = "root" + tag }));
+                Assert.Equal(0, count("disabled" + tag));
                 Thread.Sleep(300);
                 Assert.True(root.NextExecutTime > DateTime.Now, "the root is back on the wheel");
             }

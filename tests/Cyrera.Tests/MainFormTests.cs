@@ -107,6 +107,18 @@ namespace Cyrera.Tests
         }
 
         [Fact]
+        public void LoadKeepsTheSettingsWhenTheVersionLookupFails()
+        {
+            var settings = ServiceFixture.Settings;
+            settings.ServiceFolder = _root + "/";
+            settings.PlatformUrl += "shopauth/wanip?"; // answers with a plain text page, not the platform's JSON
+            File.WriteAllText(Path.Combine(_root, "shopPayUI", "systemConfig.json"), JsonConvert.SerializeObject(settings));
+            open(false);
+            Assert.Equal("127.0.0.1,14330", text("txt_DBAddress"));
+            Assert.Equal("18888", text("txt_ShopPayPort"));
+        }
+
+        [Fact]
         public void LoadWithoutSettingsShowsTheDefaults()
         {
             open(false);

@@ -5,6 +5,7 @@ using Cyrera.ShopServices;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace Cyrera.Tests
@@ -54,6 +55,28 @@ namespace Cyrera.Tests
         public void PushShopLogSendsUnsentLogsThenMarksThemSent() => pushTwice("PushShopLog");
 
         [Fact]
+        public void PushStopsAndFailsWhileTheDatabaseIsDown()
+        {
+            var service = AutoFacManager.Resolve<IShopPayService>();
+            var settings = ServiceFixture.Settings;
+            settings.DBPassword = "wrong";
+            CyreraOption.SetValue(settings);
+            try
+            {
+                foreach (var push in new Func<System.Threading.Tasks.Task<VMResult>>[] { service.PushShopPay, service.PushShopRefund, service.PushShopLog })
+                {
+                    var run = System.Threading.Tasks.Task.Run(push);
+                    Assert.True(run.Wait(TimeSpan.FromSeconds(20)), "the push ends");
+                    Assert.False(run.Result.result);
+                }
+            }
+            finally
+            {
+                CyreraOption.SetValue(ServiceFixture.Settings);
+            }
+        }
+
+        [Fact]
         public void ShopAuthorisationIsRefusedAndClearsNothing()
         {
             var restfuls = new List<VMShopRestful> { new VMShopRestful { ServiceName = "StandInBankPay" } };
@@ -73,21 +96,30 @@ namespace Cyrera.Tests
         }
 
         [Fact]
-        public void DownloadRestfulsFilesBacksUpAndLandsTheChannelPackInShopPayer()
+        public void DownloadRestfulsFilesBacksUpAndLandsTheChannelPackInShopPayerAndStopsWhenTheDownloadFails()
         {
             var folder = Path.Combine(Path.GetTempPath(), "pack" + Guid.NewGuid().ToString("N")) + "/";
             Directory.CreateDirectory(folder + "shopPayer");
             Directory.CreateDirectory(folder + "packBak");
             File.WriteAllText(folder + "shopPayer/Old.dll", "old");
+            Directory.CreateDirectory(folder + "payPack");
+            File.WriteAllText(folder + "payPack/Kept.dll", "kept");
             var before = CyreraOption.ServiceFolder;
+            var platform = CyreraOption.PlatformUrl;
             CyreraOption.ServiceFolder = folder;
             try
             {
+                CyreraOption.PlatformUrl = platform + "missing/";
+                Assert.Throws<System.Net.Http.HttpRequestException>(() => ShopAuthFile.DownloadRestfulsFiles("", 0));
+                Assert.True(File.Exists(folder + "payPack/Kept.dll"));
+                Assert.False(File.Exists(folder + "payPack.zip"));
+                CyreraOption.PlatformUrl = platform;
                 ShopAuthFile.DownloadRestfulsFiles("", 0);
             }
             finally
             {
                 CyreraOption.ServiceFolder = before;
+                CyreraOption.PlatformUrl = platform;
             }
             Assert.True(File.Exists(folder + "packBak/Old.dll"));
             Assert.Equal(File.ReadAllBytes(Path.Combine(ServiceFixture.Folder, "ShopPayChannel.dll")), File.ReadAllBytes(folder + "shopPayer/ShopPayChannel.dll"));
@@ -104,6 +136,17 @@ namespace Cyrera.Tests
             GZipStreamHelper.Decompress(new FileInfo(file + ".gz"));
             Assert.Equal("支付日志 pay log", File.ReadAllText(file));
             Assert.Equal("text", GZipStreamHelper.Decompress(GZipStreamHelper.Compress("text")));
+        }
+
+        [Fact]
+        public void GetFilesGoesIntoSubfoldersOnlyWhenDeep()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "files" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "sub"));
+            File.WriteAllText(Path.Combine(dir, "top.txt"), "");
+            File.WriteAllText(Path.Combine(dir, "sub", "inner.txt"), "");
+            Assert.Equal(new[] { "top.txt" }, FileHelper.GetFiles(dir, new List<string>(), false).Select(Path.GetFileName));
+            Assert.Equal(2, FileHelper.GetFiles(dir, new List<string>(), true).Count);
         }
     }
 }

@@ -154,14 +154,23 @@ namespace Cyrera.Tests
         }
 
         [Fact]
-        public void StoredProcedureIsCalledByName()
+        public void StoredProcedureIsCalledByNameThroughEveryCommandDefinitionCall()
         {
             var order = "proc-" + Guid.NewGuid();
             _logs.SaveShopPayLog(PayLog(order));
             var name = "GetPayLog" + Guid.NewGuid().ToString("N");
             _jobs.NowExecuteCommand(new CommandDefinition("CREATE PROCEDURE " + name + " @ShopOrderNo varchar(50) AS select * from ShopPayLog where ShopOrderNo=@ShopOrderNo"));
-            var found = _jobs.GetByStoredProcedure<ShopPayLog>(name, new { ShopOrderNo = order }).ToList();
+            var found = _jobs.GetByStoredProcedure<ShopPayLog>(name, new { ShopOrderNo = order }, 60).ToList();
             Assert.Equal(order, Assert.Single(found).ShopOrderNo);
+
+            var byName = new CommandDefinition(name, new { ShopOrderNo = order }, commandTimeout: 60, commandType: System.Data.CommandType.StoredProcedure);
+            Assert.Equal(order, Assert.Single(_jobs.Query<ShopPayLog>(byName)).ShopOrderNo);
+            Assert.Equal(order, _jobs.QueryAsync<ShopPayLog>(byName).Result.Single().ShopOrderNo);
+            Assert.Equal(order, _jobs.QuerySingleOrDefaultAsync<ShopPayLog>(byName).Result.ShopOrderNo);
+            var setBank = "SetBank" + Guid.NewGuid().ToString("N");
+            _jobs.NowExecuteCommand(new CommandDefinition("CREATE PROCEDURE " + setBank + " @ShopOrderNo varchar(50), @BankOrderNo varchar(50) AS update ShopPayLog set BankOrderNo=@BankOrderNo where ShopOrderNo=@ShopOrderNo"));
+            _jobs.Execute(new CommandDefinition(setBank, new { ShopOrderNo = order, BankOrderNo = "bank-proc" }, commandType: System.Data.CommandType.StoredProcedure));
+            Assert.Equal("bank-proc", _logs.GetShopPayLog(order).Result.BankOrderNo);
         }
     }
 }

@@ -41,13 +41,13 @@ namespace Cyrera.Core
             var param = new DynamicParameters();
             return con.QueryAsync<T>(selectSql<T>() + whereSql(predicate, param) + orderSql(sort), param);
         }
-        public static IEnumerable<T> GetByStoredProcedure<T>(this IDbConnection con, string name, object param) where T : class
+        public static IEnumerable<T> GetByStoredProcedure<T>(this IDbConnection con, string name, object param, int? commandTimeout = null) where T : class
         {
-            return con.Query<T>(name, param, commandType: CommandType.StoredProcedure);
+            return con.Query<T>(name, param, commandTimeout: commandTimeout, commandType: CommandType.StoredProcedure);
         }
-        public static Task<IEnumerable<T>> GetByStoredProcedureAsync<T>(this IDbConnection con, string name, object param) where T : class
+        public static Task<IEnumerable<T>> GetByStoredProcedureAsync<T>(this IDbConnection con, string name, object param, int? commandTimeout = null) where T : class
         {
-            return con.QueryAsync<T>(name, param, commandType: CommandType.StoredProcedure);
+            return con.QueryAsync<T>(name, param, commandTimeout: commandTimeout, commandType: CommandType.StoredProcedure);
         }
         public static int GetAllCount<T>(this IDbConnection con) where T : class
         {
@@ -66,14 +66,6 @@ namespace Cyrera.Core
         {
             var param = new DynamicParameters();
             return con.ExecuteScalarAsync<int>(countSql<T>() + whereSql(predicate, param), param);
-        }
-        public static IEnumerable<T> GetBySQL<T>(this IDbConnection con, string sql, object param = null)
-        {
-            return con.Query<T>(sql, param);
-        }
-        public static Task<IEnumerable<T>> GetBySQLAsync<T>(this IDbConnection con, string sql, object param = null)
-        {
-            return con.QueryAsync<T>(sql, param);
         }
         public static int ExcuteSQL(this IDbConnection con, string sql, object param = null, IDbTransaction transaction = null, int? commandTimeout = null, CommandType? commandType = null)
         {
