@@ -50,15 +50,15 @@ stop() { # each process by the id in its pid file, or in the lock file that mono
 }
 
 settings() { # systemConfig.json for this machine, ServiceFolder pointing at run/
-  sed "s|\"ServiceFolder\": \"\"|\"ServiceFolder\": \"$run/\"|" "$top/005_BraroNor/systemConfig.json"
+  sed "s|\"ServiceFolder\": \"\"|\"ServiceFolder\": \"$run/\"|" "$top/src/BraroNor/systemConfig.json"
 }
 
 layout() {
   mkdir -p "$run/shopPayer" "$run/shopPayMonitor" "$run/shopPayUI" "$run/packBak"
-  cp "$top/005_BraroNor/bin/Debug/net48/"*.{exe,dll,config} "$run/shopPayer/"
+  cp "$top/src/BraroNor/bin/Debug/net48/"*.{exe,dll,config} "$run/shopPayer/"
   cp "$top/stubs/ShopPayChannel/bin/Debug/net48/ShopPayChannel.dll" "$run/shopPayer/"
-  cp "$top/006_SylaRel/bin/Debug/net48/"*.{exe,dll,config} "$run/shopPayMonitor/"
-  cp "$top/007_IxneVik/bin/Debug/net48/"*.{exe,dll,config} "$run/shopPayUI/"
+  cp "$top/src/SylaRel/bin/Debug/net48/"*.{exe,dll,config} "$run/shopPayMonitor/"
+  cp "$top/src/IxneVik/bin/Debug/net48/"*.{exe,dll,config} "$run/shopPayUI/"
   for d in shopPayer shopPayMonitor shopPayUI; do settings > "$run/$d/systemConfig.json"; done
 }
 
