@@ -13,7 +13,7 @@ namespace Cyrera.Dispatcher
     /// Registered as a singleton so the loader, the poller and the reload loop all share one wheel.
     /// </summary>
     [InjectionService(Lifetime = ServiceLifetime.Singleton)]
-    public class TimimgWheel
+    public class TimingWheel
     {
         //1天86400秒，每秒一个刻度
         private uint maxScaleTime = 86400;
@@ -31,7 +31,7 @@ namespace Cyrera.Dispatcher
         /// <summary>
         /// Builds all 86400 slots up front, so indexing by any value from time2Scale never misses.
         /// </summary>
-        public TimimgWheel()
+        public TimingWheel()
         {
             JobScaleQueue = new Dictionary<uint, ConcurrentQueue<TimingExample>>();
             QueueJob = new ConcurrentDictionary<string, bool>();

@@ -104,7 +104,7 @@ namespace Cyrera.ShopPay
                 //初始化自动注入
                 AutoFacManager.RegisterAssembly(AppDomain.CurrentDomain.BaseDirectory);
                 //注入线程任务类
-                AutoFacManager.RegisterType<TimimgWheel>();
+                AutoFacManager.RegisterType<TimingWheel>();
                 AutoFacManager.AutofacBuild();
 
 
@@ -150,7 +150,7 @@ namespace Cyrera.ShopPay
                 Task.Factory.StartNew(() =>
                 {
                     //开启定时任务
-                    var timingWheel = AutoFacManager.Resolve<TimimgWheel>();
+                    var timingWheel = AutoFacManager.Resolve<TimingWheel>();
                     //配置
                     timingWheel.RunConfig(60);
                     //动态工作

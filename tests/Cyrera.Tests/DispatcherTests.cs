@@ -48,7 +48,7 @@ namespace Cyrera.Tests
             CyreraBusData.AddJob(disabled);
             CyreraBusData.AddJob(sqlJob("child" + tag, "root" + tag, "write", "INSERT INTO WheelRun(seq, code) SELECT COUNT(1), 'child" + tag + "' FROM WheelRun where code like '%" + tag + "'"));
             var started = DateTime.Now;
-            AutoFacManager.Resolve<TimimgWheel>().RunConfig();
+            AutoFacManager.Resolve<TimingWheel>().RunConfig();
             try
             {
                 Assert.InRange(root.NextExecutTime, started.AddSeconds(1), started.AddSeconds(3));
@@ -73,7 +73,7 @@ namespace Cyrera.Tests
             job.IntervalSeconds = 2;
             job.StatusFlag = 0;
             CyreraBusData.AddJob(job);
-            AutoFacManager.Resolve<TimimgWheel>().RunConfig();
+            AutoFacManager.Resolve<TimingWheel>().RunConfig();
             Assert.Equal(DateTime.MinValue, job.NextExecutTime);
         }
 
