@@ -209,12 +209,12 @@ namespace Cyrera.Repository
             {
                 SqlCommand comm = new SqlCommand(sql, conn);
                 comm.CommandTimeout = 120;
-                DataSet myDataSet = new DataSet();
-                SqlDataAdapter myCommand = new SqlDataAdapter(comm);
-                myCommand.Fill(myDataSet);
+                DataSet dataSet = new DataSet();
+                SqlDataAdapter adapter = new SqlDataAdapter(comm);
+                adapter.Fill(dataSet);
                 // A statement that returns no result set leaves the DataSet with no tables, so
                 // Tables[0] throws.
-                return myDataSet.Tables[0];
+                return dataSet.Tables[0];
             }
         }
 

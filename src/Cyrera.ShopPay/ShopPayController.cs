@@ -230,7 +230,7 @@ namespace Cyrera.ShopPay
                 return shopHttp.Item1;
             }
             var result = new VMRefundResult() { result = false, shopOrderNo = request.orderNo, shopRefundNo = request.refundNo, payChannel = shopHttp.Item2.ServiceName };
-            RefundResult payResult = new RefundResult();
+            RefundResult refundResult = new RefundResult();
 
             var refundLog = await payService.GetShopRefundLog(request.orderNo, request.refundNo);//判断是否已存在交易
             if (refundLog != null && refundLog.RefundResult)
@@ -238,10 +238,10 @@ namespace Cyrera.ShopPay
                 DorvavanLogger.LogDebug("Refund", request.linkId, "不能重复提交已成功的退款单", request.orderNo, request.refundNo);
                 return new VMRefundResult { result = false, refundState = -1, shopOrderNo = request.orderNo, shopRefundNo = request.refundNo, message = "此退款单不能重复退" };
             }
-            payResult.PayOrderNo = log.PayOrderNo;
-            payResult.PayTime = log.PayTime;
-            payResult.ShopOrderNo = log.ShopOrderNo;
-            payResult.RefundTime = DateTime.Now;
+            refundResult.PayOrderNo = log.PayOrderNo;
+            refundResult.PayTime = log.PayTime;
+            refundResult.ShopOrderNo = log.ShopOrderNo;
+            refundResult.RefundTime = DateTime.Now;
             request.payOrderNo = log.PayOrderNo;
             request.payMoney = log.PayMoney;
             request.refundTime = DateTime.Now;
@@ -251,24 +251,24 @@ namespace Cyrera.ShopPay
             {
                 Stopwatch swHttp = new Stopwatch();
                 swHttp.Start();
-                payResult = await shopHttp.Item3.Refund(shopHttp.Item2, request);
+                refundResult = await shopHttp.Item3.Refund(shopHttp.Item2, request);
                 swHttp.Stop();
-                payResult.ElapsedSeconds = swHttp.ElapsedMilliseconds;
-                payResult.PayOrderNo = log.PayOrderNo;
-                payResult.PayTime = log.PayTime;
-                payResult.ShopOrderNo = log.ShopOrderNo;
-                payService.SaveRefundLog(new ShopRefundLog() { UploadState = (short)UploadState.Un }, request, payResult, shopHttp.Item2.ServiceName);
-                result = getRefundResult(result, payResult);
+                refundResult.ElapsedSeconds = swHttp.ElapsedMilliseconds;
+                refundResult.PayOrderNo = log.PayOrderNo;
+                refundResult.PayTime = log.PayTime;
+                refundResult.ShopOrderNo = log.ShopOrderNo;
+                payService.SaveRefundLog(new ShopRefundLog() { UploadState = (short)UploadState.Un }, request, refundResult, shopHttp.Item2.ServiceName);
+                result = getRefundResult(result, refundResult);
             }
             catch (Exception ex)
             {
                 result.refundState = -1;
                 result.message = "退款时出现异常";
-                payResult.RefundState = -1;
-                payResult.Result = false;
-                payResult.Message = ex.Message;
+                refundResult.RefundState = -1;
+                refundResult.Result = false;
+                refundResult.Message = ex.Message;
                 DorvavanLogger.LogError("Refund", request.linkId, result, ex, request?.orderNo);
-                payService.SaveRefundLog(new ShopRefundLog() { UploadState = (short)UploadState.Un }, request, payResult, shopHttp.Item2.ServiceName);
+                payService.SaveRefundLog(new ShopRefundLog() { UploadState = (short)UploadState.Un }, request, refundResult, shopHttp.Item2.ServiceName);
             }
 
 
@@ -313,29 +313,29 @@ namespace Cyrera.ShopPay
                 return shopHttp.Item1;
             }
             var result = new VMRefundResult() { result = false, shopRefundNo = request.refundNo, payOrderNo = request.payOrderNo, payChannel = shopHttp.Item2.ServiceName };
-            RefundResult payResult = new RefundResult();
-            payResult.PayOrderNo = logRefund.PayOrderNo;
-            payResult.PayTime = logRefund.PayTime;
-            payResult.ShopOrderNo = logRefund.ShopOrderNo;
-            payResult.RefundTime = logRefund.RefundTime;
+            RefundResult refundResult = new RefundResult();
+            refundResult.PayOrderNo = logRefund.PayOrderNo;
+            refundResult.PayTime = logRefund.PayTime;
+            refundResult.ShopOrderNo = logRefund.ShopOrderNo;
+            refundResult.RefundTime = logRefund.RefundTime;
             request.linkId = Request.Headers.GetValues("linkId").FirstOrDefault();
 
             try
             {
-                payResult = await shopHttp.Item3.RefundQuery(shopHttp.Item2, request, payResult);
-                if (payResult.Result == false && payResult.RefundState == 0 && DateTimeHelper.SecondsSubtract(DateTime.Now, logRefund.ShopRefundTime) > 60)
+                refundResult = await shopHttp.Item3.RefundQuery(shopHttp.Item2, request, refundResult);
+                if (refundResult.Result == false && refundResult.RefundState == 0 && DateTimeHelper.SecondsSubtract(DateTime.Now, logRefund.ShopRefundTime) > 60)
                 {
-                    payResult.RefundState = -1;
-                    payResult.Message = "支付中时间超过1分钟，系统判定为退款失败";
+                    refundResult.RefundState = -1;
+                    refundResult.Message = "支付中时间超过1分钟，系统判定为退款失败";
                     DorvavanLogger.LogDebug("Refund", request.linkId, "查询退款结果：支付中时间超过1分钟，系统判定为退款失败", request.orderNo, request.refundNo);
                 }
-                payResult.PayOrderNo = logRefund.PayOrderNo;
-                payResult.PayTime = logRefund.PayTime;
-                payResult.ShopOrderNo = logRefund.ShopOrderNo;
-                payResult.RefundTime = logRefund.RefundTime;
-                if (payResult.Result && payResult.RefundState != 0)
-                    payService.SaveRefundLog(logRefund, request, payResult, shopHttp.Item2.ServiceName);
-                result = getRefundResult(result, payResult);
+                refundResult.PayOrderNo = logRefund.PayOrderNo;
+                refundResult.PayTime = logRefund.PayTime;
+                refundResult.ShopOrderNo = logRefund.ShopOrderNo;
+                refundResult.RefundTime = logRefund.RefundTime;
+                if (refundResult.Result && refundResult.RefundState != 0)
+                    payService.SaveRefundLog(logRefund, request, refundResult, shopHttp.Item2.ServiceName);
+                result = getRefundResult(result, refundResult);
             }
             catch (Exception ex)
             {
@@ -482,21 +482,21 @@ namespace Cyrera.ShopPay
             result.payState = payResult.PayState;
             return result;
         }
-        private VMRefundResult getRefundResult(VMRefundResult result, RefundResult payResult)
+        private VMRefundResult getRefundResult(VMRefundResult result, RefundResult refundResult)
         {
 
-            result.shopRefundNo = payResult.ShopRefundNo;
-            result.shopOrderNo = payResult.ShopOrderNo;
-            result.refundMoney = payResult.RefundMoney;
-            result.refundOrderNo = payResult.RefundOrderNo;
-            result.payOrderNo = payResult.PayOrderNo;
-            result.bankOrderNo = payResult.BankOrderNo;
-            result.payTime = payResult.PayTime.ToString("yyyy-MM-dd HH:mm:ss");
-            result.refundTime = payResult.RefundTime.ToString("yyyy-MM-dd HH:mm:ss");
-            result.result = payResult.Result;
-            result.refundState = payResult.RefundState;
-            result.resultCode = payResult.ResultCode;
-            result.message = payResult.Message;
+            result.shopRefundNo = refundResult.ShopRefundNo;
+            result.shopOrderNo = refundResult.ShopOrderNo;
+            result.refundMoney = refundResult.RefundMoney;
+            result.refundOrderNo = refundResult.RefundOrderNo;
+            result.payOrderNo = refundResult.PayOrderNo;
+            result.bankOrderNo = refundResult.BankOrderNo;
+            result.payTime = refundResult.PayTime.ToString("yyyy-MM-dd HH:mm:ss");
+            result.refundTime = refundResult.RefundTime.ToString("yyyy-MM-dd HH:mm:ss");
+            result.result = refundResult.Result;
+            result.refundState = refundResult.RefundState;
+            result.resultCode = refundResult.ResultCode;
+            result.message = refundResult.Message;
             return result;
         }
     }

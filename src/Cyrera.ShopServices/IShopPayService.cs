@@ -37,7 +37,7 @@ namespace Cyrera.ShopServices
         /// <summary>
         /// 保存退款结果日志
         /// </summary>
-        void SaveRefundLog(ShopRefundLog log, RefundRequest request, RefundResult payResult, string restfulName);
+        void SaveRefundLog(ShopRefundLog log, RefundRequest request, RefundResult refundResult, string restfulName);
 
         /// <summary>
         /// 推送本地支付日志到平台接口

@@ -222,12 +222,12 @@ namespace Cyrera.ShopServices
                         }
                         refundId = logs.Max(x => x.ShopRefundId);
                         var shopRefundIds = string.Join(",", logs.Select(x => x.ShopRefundId).ToArray());
-                        var syncPay = await HttpClientHelper.GetAsync(CyreraOption.PlatformUrl + "shop/shoprefundids?ids=" + shopRefundIds, client =>
+                        var syncRefund = await HttpClientHelper.GetAsync(CyreraOption.PlatformUrl + "shop/shoprefundids?ids=" + shopRefundIds, client =>
                         {
                             client.DefaultRequestHeaders.Clear();
                             client.DefaultRequestHeaders.Add("clientId", CyreraOption.ShopClientId);
                         });
-                        var mapId = HttpClientHelper.CheckMessage<Dictionary<long, string>>(syncPay);
+                        var mapId = HttpClientHelper.CheckMessage<Dictionary<long, string>>(syncRefund);
                         var data = new List<ShopRefundLog>();
                         if (mapId != null && mapId.data != null && mapId.data.Count > 0)
                         {
@@ -379,12 +379,12 @@ namespace Cyrera.ShopServices
                     }
                     refundId = logs.Max(x => x.ShopRefundId);
                     var shopRefundIds = string.Join(",", logs.Select(x => x.ShopRefundId).ToArray());
-                    var syncPay = await HttpClientHelper.GetAsync(CyreraOption.PlatformUrl + "shop/shoprefundids?ids=" + shopRefundIds, client =>
+                    var syncRefund = await HttpClientHelper.GetAsync(CyreraOption.PlatformUrl + "shop/shoprefundids?ids=" + shopRefundIds, client =>
                     {
                         client.DefaultRequestHeaders.Clear();
                         client.DefaultRequestHeaders.Add("clientId", CyreraOption.ShopClientId);
                     });
-                    var mapId = HttpClientHelper.CheckMessage<Dictionary<long, string>>(syncPay);
+                    var mapId = HttpClientHelper.CheckMessage<Dictionary<long, string>>(syncRefund);
                     var data = new List<ShopRefundLog>();
                     if (mapId != null && mapId.data != null && mapId.data.Count > 0)
                     {

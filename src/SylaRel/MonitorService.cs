@@ -40,28 +40,28 @@ namespace SylaRel
                     Console.WriteLine("正在监听ShopPayer...");
                     try
                     {
-                        string dllPath1 = Path.Combine(AppDomain.CurrentDomain.BaseDirectory).TrimEnd('\\');
+                        string appPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory).TrimEnd('\\');
                         // Drops the last folder of the base directory, so the config is read from
                         // a sibling folder; for C:\App\Monitor\ this yields C:\App\.
-                        dllPath1 = dllPath1.Remove(dllPath1.LastIndexOf('\\')) + "\\";
+                        appPath = appPath.Remove(appPath.LastIndexOf('\\')) + "\\";
                         #region 更新配置信息
-                        CyreraOptionInfo info = JsonConvert.DeserializeObject<CyreraOptionInfo>(FileHelper.ReadAll(dllPath1 + "shopPayMonitor\\systemConfig.json"));
+                        CyreraOptionInfo info = JsonConvert.DeserializeObject<CyreraOptionInfo>(FileHelper.ReadAll(appPath + "shopPayMonitor\\systemConfig.json"));
                         CyreraOption.SetValue(info);
                         #endregion
-                        ServiceController monitorService = new ServiceController(CyreraOption.ServiceName);
+                        ServiceController payService = new ServiceController(CyreraOption.ServiceName);
                         // CanStop is false when the service is stopped or still starting, so it is
                         // treated as not running.
                         try
                         {
-                            if (monitorService.CanStop == false)//判断本地监听服务是否启动，如果没有启动则启动本地监听服务。
+                            if (payService.CanStop == false)//判断本地监听服务是否启动，如果没有启动则启动本地监听服务。
                             {
-                                monitorService.Start();
-                                monitorService.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
+                                payService.Start();
+                                payService.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                             }
                         }
                         finally
                         {
-                            monitorService.Close();
+                            payService.Close();
                         }
                     }
                     catch (Exception ex)

@@ -83,12 +83,12 @@ namespace ValraTra
             return fList;
         }
 
-        public static void CopyFile(string sPath,string tPath,string p)
+        public static void CopyFile(string sPath,string tPath,string searchPattern)
         {
             try
             {
                 DirectoryInfo source = new DirectoryInfo(sPath);
-                FileSystemInfo[] files = source.GetFileSystemInfos(p);
+                FileSystemInfo[] files = source.GetFileSystemInfos(searchPattern);
                 foreach (var item in files)
                 {
                     try
@@ -111,10 +111,10 @@ namespace ValraTra
                 FileCreate(filePath);
                 using (FileStream fs = new FileStream(filePath, FileMode.Append, FileAccess.Write, FileShare.Write))
                 {
-                    StreamWriter sr = new StreamWriter(fs);
-                    sr.WriteLine(data);
-                    sr.Flush();
-                    sr.Close();
+                    StreamWriter writer = new StreamWriter(fs);
+                    writer.WriteLine(data);
+                    writer.Flush();
+                    writer.Close();
                     fs.Close();
                 }
             }
@@ -124,11 +124,11 @@ namespace ValraTra
         }
         public static string[] ReadLine(string filePath,int lineIndex=0)
         {
-            List<string> writer = new List<string>();
+            List<string> lines = new List<string>();
             try
             {
                 if (!File.Exists(filePath))
-                    return writer.ToArray();
+                    return lines.ToArray();
                 using (StreamReader sr = new StreamReader(filePath, Encoding.UTF8, true))
                 {
                     string str = string.Empty;
@@ -140,14 +140,14 @@ namespace ValraTra
                             continue;
                         if (index <= lineIndex)
                             continue;
-                        writer.Add(str);
+                        lines.Add(str);
                     }
                 }
-                return writer.ToArray();
+                return lines.ToArray();
             }
             catch (Exception ex)
             {
-                return writer.ToArray();
+                return lines.ToArray();
             }
         }
 
