@@ -42,7 +42,7 @@ namespace BraroNor
                         try
                         {
                             //$AppPath
-                            var AppPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory).TrimEnd('\\');
+                            var AppPath = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
                             // Drops the last folder so the config is read from a sibling shopPayer
                             // folder of the install directory.
                             AppPath = AppPath.Remove(AppPath.LastIndexOf('\\')) + "\\";

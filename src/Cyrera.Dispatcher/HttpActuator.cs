@@ -15,7 +15,7 @@ namespace Cyrera.Dispatcher
             var httpService = AutoFacManager.Resolve<IShopAuthFileService>();
             // Refreshes the shop authorisation for the configured client. The job's own fields are
             // not used.
-            var authFile = httpService.GetShopAuth(CyreraOption.ShopClientId);
+            httpService.GetShopAuth(CyreraOption.ShopClientId);
             return 1;
         }
     }

@@ -98,8 +98,7 @@ namespace Cyrera.Dispatcher
                                 publishTask(skipped);
                         }
                         lastTime = time;
-                        // A uint is always >= 0, so only the key check matters.
-                        if (time >=0 && JobScaleQueue.ContainsKey(time)) {
+                        if (JobScaleQueue.ContainsKey(time)) {
                             if (JobScaleQueue[time].IsEmpty) {
                                 continue;
                             }

@@ -243,8 +243,7 @@ namespace Cyrera.Repository
                     // and command type all pass through to ExcuteSQL.
                     conn.Open();
 
-                    var rowCount = conn.ExcuteSQL(strSql, command.Parameters, command.Transaction, command.CommandTimeout, command.CommandType);
-                    return rowCount;
+                    return conn.ExcuteSQL(strSql, command.Parameters, command.Transaction, command.CommandTimeout, command.CommandType);
                 }
                 catch (Exception ex)
                 {
@@ -267,8 +266,7 @@ namespace Cyrera.Repository
                 {
                     conn.Open();
 
-                    var rowCount = await conn.ExcuteSQLAsync(strSql, command.Parameters, command.Transaction, command.CommandTimeout, command.CommandType);
-                    return rowCount;
+                    return await conn.ExcuteSQLAsync(strSql, command.Parameters, command.Transaction, command.CommandTimeout, command.CommandType);
                 }
                 catch (Exception ex)
                 {
@@ -375,8 +373,7 @@ namespace Cyrera.Repository
             // The entity is the parameter object, so the generated SQL's parameter names must
             // match its property names.
             string strSql = entity.BuildUpdateSql(ignoreNullValue);
-            CommandDefinition comm = new CommandDefinition(strSql, entity, commandType: CommandType.Text);
-            return comm;
+            return new CommandDefinition(strSql, entity, commandType: CommandType.Text);
         }
         /// <summary>
         /// 创建实体的insert操作
@@ -387,10 +384,7 @@ namespace Cyrera.Repository
 
             string strSql = entity.BuildInsertSql();
 
-            CommandDefinition comm = new CommandDefinition(strSql, entity, commandType: CommandType.Text);
-
-
-            return comm;
+            return new CommandDefinition(strSql, entity, commandType: CommandType.Text);
         }
 
 
@@ -401,8 +395,7 @@ namespace Cyrera.Repository
         {
             string strSql = entity.BuildDeleteSql();
 
-            CommandDefinition comm = new CommandDefinition(strSql, entity, commandType: CommandType.Text);
-            return comm;
+            return new CommandDefinition(strSql, entity, commandType: CommandType.Text);
         }
     }
 

@@ -20,13 +20,13 @@ namespace Cyrera.ShopPay
         {
             try
             {
-                var sDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory);
+                var sDir = AppDomain.CurrentDomain.BaseDirectory;
 
                 #region 初始化日志
 
                 DorvavanLogOption logOption = new DorvavanLogOption()
                 {
-                    LogPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory),
+                    LogPath = AppDomain.CurrentDomain.BaseDirectory,
                     MinLogLevel = EnumLogLevel.Cancel,
                     LogLevelRecords = new List<DorvavanLogLevel>{
                      new DorvavanLogLevel{ LogLevel=EnumLogLevel.Verbose,LogRecord=EnumRecord.Local,RetentionDays=30 },
@@ -88,7 +88,7 @@ namespace Cyrera.ShopPay
                 #region 远程授权
                 IShopAuthFileService fileService = new ShopAuthFileService();
 
-                    var authResult = fileService.GetShopAuth(CyreraOption.ShopClientId);
+                    fileService.GetShopAuth(CyreraOption.ShopClientId);
                         //判断是否需要机器授权
                         if (!string.IsNullOrWhiteSpace(CyreraOption.ShopMAC))
                         {
@@ -116,8 +116,8 @@ namespace Cyrera.ShopPay
                     JobCode = "shopAuth",
                     JobIndex = 0,
                     JobName = "1",
-                    RealStatus = (short)1,
-                    StatusFlag = (short)1,
+                    RealStatus = 1,
+                    StatusFlag = 1,
                     ExecuteParam = "授权"
                 });
 
@@ -129,8 +129,8 @@ namespace Cyrera.ShopPay
                     JobCode = "PushShopPay",
                     JobIndex = 0,
                     JobName = "1",
-                    RealStatus = (short)1,
-                    StatusFlag = (short)1,
+                    RealStatus = 1,
+                    StatusFlag = 1,
                     ExecuteParam = "支付流水推送"
                 });
 
@@ -142,8 +142,8 @@ namespace Cyrera.ShopPay
                     JobCode = "PushShopLog",
                     JobIndex = 0,
                     JobName = "1",
-                    RealStatus = (short)1,
-                    StatusFlag = (short)1,
+                    RealStatus = 1,
+                    StatusFlag = 1,
                     ExecuteParam = "支付日志推送"
                 });
                 //启动定时任务

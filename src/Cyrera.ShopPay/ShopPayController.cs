@@ -18,7 +18,7 @@ namespace Cyrera.ShopPay
         {
             VMResult result = new VMResult();
             result.result = true;
-            result.resultCode = (short)0;
+            result.resultCode = 0;
             result.data = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             result.message = "测试接口";
             return result;

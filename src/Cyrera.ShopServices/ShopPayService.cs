@@ -180,7 +180,7 @@ namespace Cyrera.ShopServices
                             continue;//没有数据，
                         }
                         //处理日志
-                        var payLogResult = await HttpClientHelper.PostAsync(CyreraOption.PlatformUrl + "shop/ShopPayLog",
+                        await HttpClientHelper.PostAsync(CyreraOption.PlatformUrl + "shop/ShopPayLog",
                             GZipStreamHelper.Compress(JsonConvert.SerializeObject(data), Encoding.UTF8),
                             client =>
                             {
@@ -257,7 +257,7 @@ namespace Cyrera.ShopServices
                             continue;//没有数据，
                         }
                         //处理日志
-                        var payLogResult = await HttpClientHelper.PostAsync(CyreraOption.PlatformUrl + "shop/ShopRefundLog",
+                        await HttpClientHelper.PostAsync(CyreraOption.PlatformUrl + "shop/ShopRefundLog",
                             GZipStreamHelper.Compress(JsonConvert.SerializeObject(data), Encoding.UTF8),
                             client =>
                             {
@@ -360,7 +360,7 @@ namespace Cyrera.ShopServices
                     }
                     DorvavanLogger.LogInfo("推送日志", logs.Count.ToString(), JsonConvert.SerializeObject(logs));    
                     //处理日志
-                    var payLogResult = await HttpClientHelper.PostAsync(CyreraOption.PlatformUrl + "shop/ShopPayLog",
+                    await HttpClientHelper.PostAsync(CyreraOption.PlatformUrl + "shop/ShopPayLog",
                         GZipStreamHelper.Compress(JsonConvert.SerializeObject(data), Encoding.UTF8),
                         client =>
                         {
@@ -418,7 +418,7 @@ namespace Cyrera.ShopServices
                     DorvavanLogger.LogInfo("推送退款日志", logs.Count.ToString(), JsonConvert.SerializeObject(logs));
 
                     //处理日志
-                    var payLogResult = await HttpClientHelper.PostAsync(CyreraOption.PlatformUrl + "shop/ShopRefundLog",
+                    await HttpClientHelper.PostAsync(CyreraOption.PlatformUrl + "shop/ShopRefundLog",
                         GZipStreamHelper.Compress(JsonConvert.SerializeObject(data), Encoding.UTF8),
                         client =>
                         {
@@ -452,8 +452,7 @@ namespace Cyrera.ShopServices
                 RestfulName = log.RestfulName,
                 PayState = log.PayState
             };
-            string str1 = JsonConvert.SerializeObject(req);
-            return SecurityHelper.MD5Encrypt32(str1);
+            return SecurityHelper.MD5Encrypt32(JsonConvert.SerializeObject(req));
         }
 
         private string getHashCode(ShopRefundLog log)
@@ -475,8 +474,7 @@ namespace Cyrera.ShopServices
                 HttpStatusCode = log.HttpStatusCode,
                 RestfulName = log.RestfulName
             };
-            string str1 = JsonConvert.SerializeObject(req);
-            return SecurityHelper.MD5Encrypt32(str1);
+            return SecurityHelper.MD5Encrypt32(JsonConvert.SerializeObject(req));
         }
     }
 }

@@ -583,7 +583,7 @@ namespace IxneVik
                 }
                 #endregion
 
-                var result = ShopAuthFile.GetShopAuth(option.ShopClientId);
+                ShopAuthFile.GetShopAuth(option.ShopClientId);
 
                 ShopAuthFile.DownloadRestfulsFiles(option.ShopClientId, CyreraOption.VersionStable);
 

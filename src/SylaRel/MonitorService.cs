@@ -40,7 +40,7 @@ namespace SylaRel
                     Console.WriteLine("正在监听ShopPayer...");
                     try
                     {
-                        string appPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory).TrimEnd('\\');
+                        string appPath = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
                         // Drops the last folder of the base directory, so the config is read from
                         // a sibling folder; for C:\App\Monitor\ this yields C:\App\.
                         appPath = appPath.Remove(appPath.LastIndexOf('\\')) + "\\";

@@ -86,8 +86,7 @@ namespace ValraTra
             if (encoding == null)
                 encoding = Encoding.Default;
             byte[] buffer = Convert.FromBase64String(input);
-            var result = encoding.GetString(Decompress(buffer));
-            return result;
+            return encoding.GetString(Decompress(buffer));
         }
 
         public static void Decompress(FileInfo f)
