@@ -57,10 +57,10 @@ namespace Cyrera.ShopServices
         /// <param name="versionNo">客户端当前版本号，为0更新到最新版本</param>
         public void DownloadRestfulsFiles(string shopClientId, float versionNo = 0F)
         {
-            //1.备份dll,json 文件
+            //备份dll,json 文件
             FileHelper.CopyFile(CyreraOption.ServiceFolder + "shopPayer\\", CyreraOption.ServiceFolder + "packBak\\", "*.dll");
             FileHelper.CopyFile(CyreraOption.ServiceFolder + "shopPayer\\", CyreraOption.ServiceFolder + "packBak\\", "*.json");
-            //2.从网络下载文件zip到根目录
+            //从网络下载文件zip到根目录
             bool result = HttpClientHelper.DownloadFile(CyreraOption.PlatformUrl + "shopauth/downloadzip?versionNo=" + versionNo,
                 CyreraOption.ServiceFolder + "payPack.zip", httpClient =>
                 {
@@ -68,12 +68,12 @@ namespace Cyrera.ShopServices
                 });
             if (!result)
                 throw new HttpRequestException("下载接口文件更新包失败");
-            //3.解压文件到payPack
+            //解压文件到payPack
             GZipStreamHelper.Decompress(CyreraOption.ServiceFolder + "payPack.zip", CyreraOption.ServiceFolder + "payPack\\");
 
-            //5.删除下载文件
+            //删除下载文件
             File.Delete(CyreraOption.ServiceFolder + "payPack.zip");
-            //4.拷贝dll,json到shopPayer
+            //拷贝dll,json到shopPayer
             FileHelper.CopyFile(CyreraOption.ServiceFolder + "payPack\\", CyreraOption.ServiceFolder + "shopPayer\\", "*.dll");
             FileHelper.CopyFile(CyreraOption.ServiceFolder + "payPack\\", CyreraOption.ServiceFolder + "shopPayer\\", "*.json");
         }
